@@ -1,0 +1,16 @@
+using System.Text.Json.Serialization;
+
+namespace SolleRia.Windows.Models;
+
+public sealed class LegalDocumentsResponse : ApiResponseBase
+{
+    public List<LegalDocument> Documents { get; set; } = [];
+}
+
+public sealed class AccountDeletionResponse : ApiResponseBase
+{
+    /// <summary>
+    /// Kept as the raw string from the response, not parsed into a date.
+    /// </summary>
+    public string DeletedAtUtc { get; set; } = "";
+}

@@ -1,0 +1,40 @@
+using System.Text.Json.Serialization;
+
+namespace SolleRia.Windows.Models;
+
+public sealed class DeviceRegistrationResponse : ApiResponseBase
+{
+    public long DeviceRegistrationId { get; set; }
+}
+
+public sealed class NotificationSyncResponse : ApiResponseBase
+{
+    public long LastNotificationId { get; set; }
+    public string AccessState { get; set; } = "Active";
+    public string AccessMessage { get; set; } = "";
+    public List<AppNotification> Notifications { get; set; } = [];
+}
+
+public sealed class SessionStateResponse : ApiResponseBase
+{
+    public bool MustRelogin { get; set; }
+    public string AccessState { get; set; } = "Active";
+    public string AccessMessage { get; set; } = "";
+    public string ServiceStatus { get; set; } = "";
+    public string EntitlementEndsAtUtc { get; set; } = "";
+    /// <summary>
+    /// -1 marks that no live count was received; zero is a real count of no connections.
+    /// </summary>
+    public int ActiveConnections { get; set; } = -1;
+    public int MaxConnections { get; set; }
+    /// <summary>
+    /// Null means the server gave no verdict, which differs from an explicit false.
+    /// </summary>
+    public bool? CanConnect { get; set; }
+    public bool ConnectionLimitReached { get; set; }
+    public bool CurrentDeviceConnected { get; set; }
+    public string ConnectionMessage { get; set; } = "";
+
+    [JsonIgnore]
+    public bool HasLiveConnectionUsage => ActiveConnections >= 0 || CanConnect.HasValue || ConnectionLimitReached;
+}
