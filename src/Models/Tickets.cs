@@ -49,6 +49,13 @@ public sealed class LiveChatResponse : ApiResponseBase
     public List<LiveChatMessage> Messages { get; set; } = [];
 }
 
+public sealed class LiveChatMessage
+{
+    public string SenderType { get; set; } = "";
+    public string Body { get; set; } = "";
+    public string CreatedAtUtc { get; set; } = "";
+}
+
 public sealed class LiveChatSendRequest
 {
     public string Message { get; set; } = "";

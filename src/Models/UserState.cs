@@ -15,6 +15,21 @@ public sealed class NotificationSyncResponse : ApiResponseBase
     public List<AppNotification> Notifications { get; set; } = [];
 }
 
+public sealed class AppNotification
+{
+    public long Id { get; set; }
+    public string Title { get; set; } = "";
+    public string Body { get; set; } = "";
+    /// <summary>
+    /// Blank for a plain notice; otherwise a command such as "reload", "lock" or "force-logout".
+    /// </summary>
+    public string RuntimeCommand { get; set; } = "";
+    /// <summary>
+    /// Blank or unparseable means the notification never expires.
+    /// </summary>
+    public string ExpiresAtUtc { get; set; } = "";
+}
+
 public sealed class SessionStateResponse : ApiResponseBase
 {
     public bool MustRelogin { get; set; }
