@@ -235,7 +235,7 @@ public sealed class VpnAccountResponse : ApiResponseBase
             var accessState = $"{AccessState} {Status}".ToLowerInvariant();
             // Blocking words are checked first, so "active suspended" counts as unusable; matching
             // is by substring on status and access state together, lower-cased.
-            if (new[] { "cancelled", "canceled", "expired", "terminated", "deleted", "closed", "refunded",
+            if (new[] { "inactive", "cancelled", "canceled", "expired", "terminated", "deleted", "closed", "refunded",
                 "suspended", "suspend", "blocked", "denied", "locked", "disabled" }
                 .Any(accessState.Contains))
                 return false;

@@ -707,7 +707,7 @@ public sealed class SolleRiaApiClient
         {
             if (!root.TryGetProperty(name, out var p)) continue;
             // Numbers beyond the int range fail TryGetInt32, so the next name is tried.
-            if (p.TryGetInt32(out var i)) return i;
+            if (p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out var i)) return i;
             if (p.ValueKind == JsonValueKind.String && int.TryParse(p.GetString(), out i)) return i;
         }
         return null;

@@ -64,6 +64,9 @@ namespace SolleRia.Windows.Services
             if (IsConnected || IsConnecting) return;
             if (account == null || !account.HasUsableCredentials) throw new InvalidOperationException("VPN credentials are unavailable.");
             if (server == null) throw new InvalidOperationException("Choose a server first.");
+            // A failed attempt leaves its work folder (with auth.txt) and log path behind; a retry
+            // removes them first, so the old credentials and engine log do not linger.
+            CleanupFiles();
 
             BeginConnectionDiagnosticLog(account, server);
             State = VpnConnectionState.Preparing;
@@ -729,7 +732,7 @@ namespace SolleRia.Windows.Services
                      $"Reason: {LastDiagnostic}");
                 // Marking Failed stops the monitors and clears the management port. A later
                 // DisconnectAsync then skips the SIGTERM attempt. Work files stay until
-                // DisconnectAsync or Dispose.
+                // DisconnectAsync, Dispose or the next ConnectAsync.
                 _monitorCts?.Cancel();
                 _managementPort = 0;
                 AppendOpenVpnSnapshotToConnectionDiagnostic();
@@ -898,12 +901,15 @@ namespace SolleRia.Windows.Services
 
         private void ParseManagement(string line)
         {
-            if (line.StartsWith(">STATE:", StringComparison.OrdinalIgnoreCase))
+            // The answer to the bare "state" command carries no prefix: "time,NAME,…" lines, then
+            // "END". Only those lines start with a digit.
+            bool notice = line.StartsWith(">STATE:", StringComparison.OrdinalIgnoreCase);
+            if (notice || (line.Length > 0 && char.IsDigit(line[0]) && line.Contains(',')))
             {
                 // A management state line looks like ">STATE:time,NAME,…"; index 1 after the
                 // prefix is the state name. Example: ">STATE:1700000000,CONNECTED,SUCCESS,…" gives
                 // "CONNECTED".
-                var parts = line[7..].Split(',');
+                var parts = (notice ? line[7..] : line).Split(',');
                 string state = parts.Length > 1 ? parts[1].Trim().ToUpperInvariant() : "";
                 Application.Current?.Dispatcher.BeginInvoke(() =>
                 {
@@ -938,12 +944,7 @@ namespace SolleRia.Windows.Services
             else if (line.Contains("AUTH_FAILED", StringComparison.OrdinalIgnoreCase) ||
                      line.Contains("Verification Failed", StringComparison.OrdinalIgnoreCase))
             {
-                Application.Current?.Dispatcher.BeginInvoke(() =>
-                {
-                    LastDiagnostic = "VPN authentication failed. Verify the VPN credentials for this service.";
-                    State = VpnConnectionState.Failed;
-                    StatusMessage = LastDiagnostic;
-                });
+                MarkFailedFromEngineLog("VPN authentication failed. Verify the VPN credentials for this service.");
             }
         }
 

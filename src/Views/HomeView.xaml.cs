@@ -98,7 +98,7 @@ public partial class HomeView : UserControl
                     ? LocalizationService.Current.Text("vpn.retry_hint", "Click to retry")
                     : LocalizationService.Current.Text("vpn.connect_hint", "Click to connect");
         // The IP shows only while connected, and a dash if no server is selected or it has no IP.
-        IpText.Text = vpn.IsConnected ? _state.SelectedServer?.IpAddress ?? "—" : "—";
+        IpText.Text = vpn.IsConnected && !string.IsNullOrWhiteSpace(_state.SelectedServer?.IpAddress) ? _state.SelectedServer!.IpAddress : "—";
         // Fire-and-forget: the flag loads in the background and guards itself against stale
         // results, so Update never waits on the network.
         _ = UpdateServerFlagAsync(_state.SelectedServer);
@@ -110,8 +110,9 @@ public partial class HomeView : UserControl
         ConnectionsText.Text = _state.CurrentAccount is null
             ? "—"
             : $"{Math.Max(1, _state.CurrentAccount.MaxConnections)}";
-        // A VPN status message takes priority over the app banner; whitespace-only counts as none.
-        FeedbackText.Text = string.IsNullOrWhiteSpace(vpn.StatusMessage)
+        // The app banner (access, lock and account notices) shows while the VPN is neither
+        // connected nor connecting; otherwise, or without a banner, the VPN status message shows.
+        FeedbackText.Text = !string.IsNullOrWhiteSpace(_state.Banner) && !vpn.IsConnected && !vpn.IsConnecting
             ? _state.Banner
             : vpn.StatusMessage;
         ApplyConnectorStateVisual(vpn.IsConnected, vpn.IsConnecting);

@@ -40,9 +40,10 @@ public partial class LegalView : UserControl
         var stack = new StackPanel();
         // Falls back to the document key when the title is blank.
         stack.Children.Add(new TextBlock { Text = string.IsNullOrWhiteSpace(d.Title) ? d.Key : d.Title, FontSize = 18, FontWeight = FontWeights.Bold });
-        // Trimming spaces and the dot removes the separator when only one of version or date is
-        // present, e.g. "Version 2 · " becomes "Version 2".
-        if (!string.IsNullOrWhiteSpace(d.Version) || !string.IsNullOrWhiteSpace(d.EffectiveDate)) stack.Children.Add(new TextBlock { Text = $"{LocalizationService.Current.Text("legal.version", "Version")} {d.Version} · {d.EffectiveDate}".Trim(' ', '·'), Foreground = (System.Windows.Media.Brush)Application.Current.Resources["AppMutedBrush"], FontSize = 11, Margin = new Thickness(0, 4, 0, 8) });
+        // Only the parts present are joined, so the separator shows only when both version and date
+        // are there, e.g. "Version 2" or "2024-01-01" alone.
+        var meta = new[] { string.IsNullOrWhiteSpace(d.Version) ? "" : $"{LocalizationService.Current.Text("legal.version", "Version")} {d.Version}", d.EffectiveDate }.Where(x => !string.IsNullOrWhiteSpace(x));
+        if (meta.Any()) stack.Children.Add(new TextBlock { Text = string.Join(" · ", meta), Foreground = (System.Windows.Media.Brush)Application.Current.Resources["AppMutedBrush"], FontSize = 11, Margin = new Thickness(0, 4, 0, 8) });
         stack.Children.Add(new TextBlock { Text = Plain(d.HtmlContent), LineHeight = 21 });
         card.Child = stack;
         Docs.Children.Add(card);

@@ -157,20 +157,20 @@ public partial class PlansView : UserControl
     {
         if (amount <= 0) return 0;
         string c = (cycle ?? "").Trim().ToLowerInvariant();
-        // The order matters. "trien" and "bien" must be tested before "annual", or "triennially"
-        // and "biennially" would divide by 12. Unknown cycles count as one month. Weekly becomes
-        // 7/30.4375 months, so 10 per week is about 43.48 per month.
-        double months = c.Contains("trien") ? 36 : c.Contains("bien") ? 24 : c.Contains("annual") || c.Contains("year") ? 12 : c.Contains("semi") || c.Contains("6 month") || c.Contains("six") ? 6 : c.Contains("quarter") ? 3 : c.Contains("week") ? 7.0 / 30.4375 : 1;
+        // The order matters. "trien", "bien" and "semi" must be tested before "annual", or
+        // "triennially", "biennially" and "semi-annually" would divide by 12. Unknown cycles count
+        // as one month. Weekly becomes 7/30.4375 months, so 10 per week is about 43.48 per month.
+        double months = c.Contains("trien") ? 36 : c.Contains("bien") ? 24 : c.Contains("semi") || c.Contains("6 month") || c.Contains("six") ? 6 : c.Contains("annual") || c.Contains("year") ? 12 : c.Contains("quarter") ? 3 : c.Contains("week") ? 7.0 / 30.4375 : 1;
         return amount / months;
     }
 
     private static string NormalizedCycle(string? value)
     {
         // Hyphens and underscores become spaces, so "semi-annual" and "6_month" match the spaced
-        // checks. "semi" is tested after "annual", so "semi-annual" normalizes to "yearly".
+        // checks. "semi" is tested before "annual", so "semi-annual" normalizes to "6month".
         string c = (value ?? "").Trim().ToLowerInvariant().Replace("-", " ").Replace("_", " ");
-        if (c.Contains("annual") || c.Contains("year") || c.Contains("12 month")) return "yearly";
         if (c.Contains("semi") || c.Contains("6 month") || c.Contains("six month")) return "6month";
+        if (c.Contains("annual") || c.Contains("year") || c.Contains("12 month")) return "yearly";
         if (c.Contains("quarter") || c.Contains("3 month")) return "3month";
         if (c.Contains("month")) return "monthly";
         if (c.Contains("free") || c.Contains("trial")) return "free";

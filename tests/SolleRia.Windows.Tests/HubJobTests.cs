@@ -308,4 +308,23 @@ public sealed class HubJobTests : IAsyncLifetime
 
         Assert.Matches(@"^Ticket not found\. \(Ref: [0-9A-F]{8}-[0-9A-F]{3}\)$", error.Message);
     }
+
+    [Fact]
+    public async Task Session_state_reads_counts_and_flags_sent_as_strings()
+    {
+        // A hub that sends its numbers as strings, which the typed read accepts too.
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var app = builder.Build();
+        app.MapGet("/api/vpn/v1/session/state", () => Results.Text("""{"success":true,"maxConnections":"3","activeConnectionCount":"2","limitReached":"yes"}""", "application/json"));
+        await app.StartAsync();
+        TestFolders.UseUserFolder(TestFolders.NewUserFolder());
+        Environment.SetEnvironmentVariable("SOLLERIA_API_BASE_URL", app.Urls.First() + "/api/vpn/v1");
+        var session = new SessionStore();
+        var api = new SolleRiaApiClient(AppConfig.Load(), session);
+
+        var state = await api.SessionStateAsync(7);
+
+        Assert.Equal((3, 2, true), (state.MaxConnections, state.ActiveConnections, state.ConnectionLimitReached));
+    }
 }
