@@ -11,7 +11,7 @@ public partial class RegisterView : UserControl
 
     /// <summary>
     /// Registration form; countries and currencies come from the regional context loaded at start,
-    /// preselected from the session's choices.
+    /// preselected from the session's country.
     /// </summary>
     public RegisterView(AppState state)
     {
@@ -19,8 +19,8 @@ public partial class RegisterView : UserControl
         _state = state;
         CountryBox.ItemsSource = state.Regional.Countries;
         CurrencyBox.ItemsSource = state.Regional.Currencies;
+        // Choosing the country selects its default currency too (Country_Changed).
         CountryBox.SelectedItem = state.Regional.Countries.FirstOrDefault(x => x.Code.Equals(state.Session.CountryCode, StringComparison.OrdinalIgnoreCase));
-        CurrencyBox.SelectedItem = state.Regional.Currencies.FirstOrDefault(x => x.Code.Equals(state.Session.CurrencyCode, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>
