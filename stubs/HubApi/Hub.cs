@@ -13,9 +13,9 @@ public sealed class HubException(int status, string message) : Exception(message
     public int Status { get; } = status;
 }
 
-public sealed record AppTokenBody(string? AppKey, string? DeviceId, string? AppVersion, string? LocaleCode);
+public sealed record AppTokenBody(string? AppKey);
 public sealed record LoginBody(string? Email, string? Password);
-public sealed record RegisterBody(string? FirstName, string? LastName, string? Email, string? Password, string? PhoneNumber, string? CountryCode, string? PreferredCurrencyCode);
+public sealed record RegisterBody(string? FirstName, string? LastName, string? Email, string? Password, string? CountryCode);
 public sealed record RefreshBody(string? RefreshToken);
 public sealed record PasswordBody(string? CurrentPassword, string? NewPassword);
 public sealed record PlanChangeBody(int ProductPriceId);
@@ -24,7 +24,7 @@ public sealed record PrepareBody(int ProductPriceId, long? ExistingServiceId);
 public sealed record TicketBody(int DepartmentId, string? Subject, string? Priority, string? Message);
 public sealed record MessageBody(string? Message);
 public sealed record DeleteBody(string? Confirmation);
-public sealed record DeviceBody(string? DeviceId, string? Platform, string? DeviceName);
+public sealed record DeviceBody(string? DeviceId);
 
 public sealed class Hub(string appKey)
 {
@@ -127,14 +127,10 @@ public sealed class Hub(string appKey)
         if (string.IsNullOrWhiteSpace(b.FirstName) || string.IsNullOrWhiteSpace(b.LastName) || !email.Contains('@'))
             throw new HubException(400, "First name, last name and a valid email are required.");
         RequirePassword(b.Password);
-        var country = Seed.Countries.FirstOrDefault(x => x.Code == b.CountryCode) ?? throw new HubException(400, "Choose a country.");
+        if (!Seed.Countries.Any(x => x.Code == b.CountryCode)) throw new HubException(400, "Choose a country.");
         if (_customers.Any(x => x.Email.Equals(email, StringComparison.OrdinalIgnoreCase)))
             throw new HubException(409, "An account with this email already exists.");
-        var customer = new Customer
-        {
-            Id = NextId(), Email = email, Password = b.Password!, FirstName = b.FirstName.Trim(), LastName = b.LastName.Trim(),
-            PhoneNumber = b.PhoneNumber ?? "", CountryCode = country.Code, CurrencyCode = b.PreferredCurrencyCode ?? country.DefaultCurrencyCode
-        };
+        var customer = new Customer { Id = NextId(), Email = email, Password = b.Password! };
         _customers.Add(customer);
         return IssueCustomerTokens(customer);
     }
@@ -565,11 +561,6 @@ public sealed class Hub(string appKey)
         public long Id { get; init; }
         public string Email { get; init; } = "";
         public string Password { get; set; } = "";
-        public string FirstName { get; init; } = "";
-        public string LastName { get; init; } = "";
-        public string PhoneNumber { get; init; } = "";
-        public string CountryCode { get; init; } = "";
-        public string CurrencyCode { get; init; } = "";
     }
 
     private sealed class Service
