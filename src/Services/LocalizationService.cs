@@ -39,7 +39,6 @@ public sealed class LocalizationService : Infrastructure.ObservableObject
         try { Culture = CultureInfo.GetCultureInfo(regional.EffectiveLocaleCode); }
         catch (CultureNotFoundException) { Culture = CultureInfo.InvariantCulture; }
         OnPropertyChanged("Item[]");
-        OnPropertyChanged(nameof(Culture));
         LanguageChanged?.Invoke(this, EventArgs.Empty);
     }
 

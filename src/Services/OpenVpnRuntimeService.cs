@@ -16,11 +16,10 @@ public static class OpenVpnRuntimeService
         var candidates = new List<string>();
         if (!string.IsNullOrWhiteSpace(configuredPath))
         {
-            // A folder is accepted too, with the executable looked up inside it or its bin folder.
+            // A folder is accepted too, with the executable looked up inside it.
             var configured = Environment.ExpandEnvironmentVariables(configuredPath.Trim().Trim('"'));
             candidates.Add(configured);
             candidates.Add(Path.Combine(configured, ExeName));
-            candidates.Add(Path.Combine(configured, "bin", ExeName));
         }
         foreach (var folder in new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 })
         {

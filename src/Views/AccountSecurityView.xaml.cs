@@ -23,11 +23,6 @@ public partial class AccountSecurityView : UserControl
 
     private async void Change_Click(object sender, RoutedEventArgs e)
     {
-        if (CurrentPasswordBox.Password.Length == 0 || NewPasswordBox.Password.Length == 0)
-        {
-            Show(LocalizationService.Current.Text("security.password_required", "Enter your current and new password."), error: true);
-            return;
-        }
         ChangeButton.IsEnabled = false;
         try
         {

@@ -586,7 +586,6 @@ public sealed class Hub(string appKey)
         public double BalanceDue { get; set; }
         public string CurrencyCode => Seed.PlanCurrency;
         public string PaymentUrl { get; set; } = "";
-        public string PaymentProvider => "Web";
         public string IssuedAtUtc { get; init; } = "";
         public string DueAtUtc { get; init; } = "";
         public string PaidAtUtc { get; set; } = "";
@@ -608,7 +607,6 @@ public sealed class Hub(string appKey)
     {
         public long Id { get; init; }
         [JsonIgnore] public long CustomerId { get; init; }
-        public string MethodType => "Card";
         public string CardBrand { get; init; } = "";
         public string CardLast4 { get; init; } = "";
         public int ExpiryMonth { get; init; }
