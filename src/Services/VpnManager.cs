@@ -924,6 +924,8 @@ namespace SolleRia.Windows.Services
                     }
                     else if (state is "RECONNECTING" or "WAIT" or "AUTH" or "GET_CONFIG" or "ADD_ROUTES" or "ASSIGN_IP" or "TCP_CONNECT" or "RESOLVE")
                     {
+                        // A state line read after the attempt failed must not bring it back.
+                        if (State == VpnConnectionState.Failed) return;
                         State = VpnConnectionState.Connecting;
                         StatusMessage = "Connecting…";
                     }
@@ -944,6 +946,8 @@ namespace SolleRia.Windows.Services
             else if (line.Contains("AUTH_FAILED", StringComparison.OrdinalIgnoreCase) ||
                      line.Contains("Verification Failed", StringComparison.OrdinalIgnoreCase))
             {
+                // OpenVPN keeps retrying refused credentials, so the engine is stopped first.
+                TryTerminateDirectProcess();
                 MarkFailedFromEngineLog("VPN authentication failed. Verify the VPN credentials for this service.");
             }
         }
