@@ -40,7 +40,10 @@ public sealed class SessionStateResponse : ApiResponseBase
     /// <summary>
     /// -1 marks that no live count was received; zero is a real count of no connections.
     /// </summary>
+    // Both counts are read by SessionStateAsync, which accepts a number, a string or null.
+    [JsonIgnore]
     public int ActiveConnections { get; set; } = -1;
+    [JsonIgnore]
     public int MaxConnections { get; set; }
     /// <summary>
     /// Null means the server gave no verdict, which differs from an explicit false.

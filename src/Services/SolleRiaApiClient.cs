@@ -233,7 +233,8 @@ public sealed class SolleRiaApiClient
             {
                 try
                 {
-                    var account = await VpnAccountAsync(serviceId);
+                    // Read directly, since VpnAccountAsync would select each service in turn.
+                    var account = NormalizeAccount(await RequestAsync<VpnAccountResponse>($"vpn/account?serviceId={serviceId}", HttpMethod.Get, null, TokenMode.Customer, serviceId), inheritedSuccess: false);
                     if (account.IsUsable) merged.Add(account);
                 }
                 catch { }
@@ -415,7 +416,8 @@ public sealed class SolleRiaApiClient
     public async Task<SessionStateResponse> SessionStateAsync(long? serviceId = null)
     {
         var sid = serviceId is > 0 ? serviceId : (_session.SelectedServiceId > 0 ? _session.SelectedServiceId : null);
-        var root = (await RequestDocumentAsync("session/state", HttpMethod.Get, null, TokenMode.Customer, sid)).RootElement;
+        using var doc = await RequestDocumentAsync("session/state", HttpMethod.Get, null, TokenMode.Customer, sid);
+        var root = doc.RootElement;
         // The typed result is deserialized first and then overridden by whichever alternative
         // property names the server uses.
         var response = JsonSerializer.Deserialize<SessionStateResponse>(root.GetRawText(), _json) ?? new SessionStateResponse();
@@ -496,7 +498,8 @@ public sealed class SolleRiaApiClient
 
         foreach (var target in MediaCandidates(raw))
         {
-            var sameApiHost = string.Equals(target.Host, _baseUri.Host, StringComparison.OrdinalIgnoreCase);
+            var sameApiHost = string.Equals(target.Scheme, _baseUri.Scheme, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(target.Host, _baseUri.Host, StringComparison.OrdinalIgnoreCase);
             for (var attempt = 0; attempt < 2; attempt++)
             {
                 try
@@ -505,8 +508,9 @@ public sealed class SolleRiaApiClient
                     req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("image/*"));
                     req.Headers.TryAddWithoutValidation("User-Agent", "SolleRia-Windows/" + _config.Version);
 
-                    // The bearer token is attached only when the image lives on the API host, so
-                    // tokens are never sent to third-party image hosts.
+                    // The bearer token is attached only when the image lives on the API host under
+                    // its scheme, so tokens never go to third-party image hosts or over plain http
+                    // from an https API.
                     if (sameApiHost)
                     {
                         var bearer = Bearer(TokenMode.Best);

@@ -168,6 +168,9 @@ namespace SolleRia.Windows.Services
                 Diag($"[SolleRia] OpenVPN live log: {_persistentLiveLogPath}");
                 Diag("[SolleRia] OpenVPN argument order: --log --verb --config " +
                      "--auth-nocache --auth-retry --management");
+                // The previous engine's Process is released first, so its handle and Exited hook
+                // do not outlive its session.
+                _process?.Dispose();
                 _process = await StartOpenVpnProcessAsync(openVpn, args, _workDir);
                 // The Exited hook is attached only to a direct process whose handle we own. A
                 // service-started engine returns null here.
@@ -308,6 +311,8 @@ namespace SolleRia.Windows.Services
                 else if (logProbe.State is OpenVpnLogState.Failed or
                          OpenVpnLogState.Exited)
                 {
+                    // A direct engine would keep retrying and could bring up a tunnel unseen.
+                    TryTerminateDirectProcess();
                     MarkFailedFromEngineLog(logProbe.Message);
                     return;
                 }
@@ -437,7 +442,7 @@ namespace SolleRia.Windows.Services
                 // forever when OpenVPN does not send EXITING.
                 var finalProbe = ProbeOpenVpnLog();
                 if (finalProbe.State == OpenVpnLogState.Connected ||
-                    HasAnyActiveVpnInterface())
+                    HasNewActiveVpnInterface())
                 {
                     MarkConnectedFromEngineLog();
                     await MonitorEngineLogFallbackAsync(ct);
@@ -499,6 +504,7 @@ namespace SolleRia.Windows.Services
                 if (probe.State is OpenVpnLogState.Failed or
                     OpenVpnLogState.Exited)
                 {
+                    TryTerminateDirectProcess();
                     MarkFailedFromEngineLog(probe.Message);
                     return;
                 }
@@ -511,7 +517,7 @@ namespace SolleRia.Windows.Services
                     return;
                 }
 
-                bool tunnelPresent = HasAnyActiveVpnInterface();
+                bool tunnelPresent = HasNewActiveVpnInterface();
                 if (probe.State == OpenVpnLogState.Connected || tunnelPresent)
                 {
                     MarkConnectedFromEngineLog();
@@ -1024,6 +1030,7 @@ namespace SolleRia.Windows.Services
             _startedViaInteractiveService = false;
             _processHandleLimited = false;
             _interactiveServicePid = 0;
+            CloseInteractiveServicePipe();
             CleanupFiles();
             if (previousState != VpnConnectionState.Disconnected)
                 Disconnected?.Invoke(this, EventArgs.Empty);

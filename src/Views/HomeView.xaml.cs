@@ -25,17 +25,25 @@ public partial class HomeView : UserControl
         InitializeComponent();
         _state = state;
         _shell = shell;
+        // Both events may fire off the UI thread; Dispatcher.Invoke runs Update on the UI thread,
+        // where the controls live. They are held only while the view is loaded, so a left view is
+        // not kept alive by the long-lived state.
+        EventHandler onData = (_, _) => Dispatcher.Invoke(Update);
+        System.ComponentModel.PropertyChangedEventHandler onVpn = (_, _) => Dispatcher.Invoke(Update);
         Loaded += (_, _) =>
         {
+            _state.DataChanged += onData;
+            _state.Vpn.PropertyChanged += onVpn;
             UpdateViewportCentering();
             Update();
             StartConnectorWaves();
         };
-        Unloaded += (_, _) => StopConnectorWaves();
-        // Both events may fire off the UI thread; Dispatcher.Invoke runs Update on the UI thread,
-        // where the controls live.
-        _state.DataChanged += (_, _) => Dispatcher.Invoke(Update);
-        _state.Vpn.PropertyChanged += (_, _) => Dispatcher.Invoke(Update);
+        Unloaded += (_, _) =>
+        {
+            StopConnectorWaves();
+            _state.DataChanged -= onData;
+            _state.Vpn.PropertyChanged -= onVpn;
+        };
         SizeChanged += (_, _) =>
         {
             UpdateViewportCentering();
@@ -294,6 +302,7 @@ public partial class HomeView : UserControl
         // connect or disconnect; finally always re-enables it.
         ConnectButton.IsEnabled = false;
         FeedbackText.Text = _state.Vpn.IsConnected ? "Disconnecting…" : "Checking your VPN access…";
+        string? error = null;
         try
         {
             await _state.ConnectOrDisconnectAsync();
@@ -305,7 +314,7 @@ public partial class HomeView : UserControl
                 LocalizationService.PublicText(limit.DialogTitle),
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
-            FeedbackText.Text = limit.Message;
+            FeedbackText.Text = error = limit.Message;
         }
         catch (Exception ex)
         {
@@ -330,14 +339,15 @@ public partial class HomeView : UserControl
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
-            FeedbackText.Text = message;
+            FeedbackText.Text = error = message;
         }
         finally
         {
             ConnectButton.IsEnabled = true;
-            // Refreshes the whole view from state, replacing the interim feedback text unless a
-            // message or banner is blank.
+            // Refreshes the whole view from state; an error stays shown when the VPN has no status
+            // message of its own.
             Update();
+            if (error is not null && string.IsNullOrWhiteSpace(_state.Vpn.StatusMessage)) FeedbackText.Text = error;
         }
     }
 

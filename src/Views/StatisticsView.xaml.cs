@@ -23,12 +23,14 @@ public partial class StatisticsView:UserControl
         // is today.
         _bars=new[]{Bar0,Bar1,Bar2,Bar3,Bar4,Bar5,Bar6};
         _ticker=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};
-        // The timer runs only while the view is loaded; the IsLoaded check in Update covers events
-        // that arrive after unloading.
-        _ticker.Tick+=(_,_)=>Update();Loaded+=(_,_)=>{Update();_ticker.Start();};Unloaded+=(_,_)=>_ticker.Stop();
         // These events can fire off the UI thread, so Update is marshalled through the dispatcher
         // before touching controls.
-        _state.Vpn.PropertyChanged+=(_,_)=>Dispatcher.Invoke(Update);_state.DataChanged+=(_,_)=>Dispatcher.Invoke(Update);
+        System.ComponentModel.PropertyChangedEventHandler onVpn=(_,_)=>Dispatcher.Invoke(Update);EventHandler onData=(_,_)=>Dispatcher.Invoke(Update);
+        // The timer and the state events run only while the view is loaded, so a left view is not
+        // kept alive by the long-lived state; the IsLoaded check in Update covers events in flight.
+        _ticker.Tick+=(_,_)=>Update();
+        Loaded+=(_,_)=>{_state.Vpn.PropertyChanged+=onVpn;_state.DataChanged+=onData;Update();_ticker.Start();};
+        Unloaded+=(_,_)=>{_ticker.Stop();_state.Vpn.PropertyChanged-=onVpn;_state.DataChanged-=onData;};
     }
     private void Update()
     {

@@ -310,13 +310,16 @@ public sealed class HubJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Session_state_reads_counts_and_flags_sent_as_strings()
+    public async Task A_hub_of_other_shapes_gives_string_or_null_counts_and_invoice_services()
     {
-        // A hub that sends its numbers as strings, which the typed read accepts too.
+        // A hub that sends its numbers as strings or null, and lists services only on invoices.
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         await using var app = builder.Build();
-        app.MapGet("/api/vpn/v1/session/state", () => Results.Text("""{"success":true,"maxConnections":"3","activeConnectionCount":"2","limitReached":"yes"}""", "application/json"));
+        app.MapGet("/api/vpn/v1/session/state", () => Results.Text("""{"success":true,"maxConnections":"3","activeConnections":null,"activeConnectionCount":"2","limitReached":"yes"}""", "application/json"));
+        app.MapGet("/api/vpn/v1/vpn/account", (long? serviceId) => Results.Text(serviceId is null ? """{"success":false}""" : $$"""{"success":true,"selfHostedServiceId":{{serviceId}},"status":"Active"}""", "application/json"));
+        app.MapGet("/api/vpn/v1/vpn/accounts", () => Results.Text("""{"success":true}""", "application/json"));
+        app.MapGet("/api/vpn/v1/invoices", () => Results.Text("""{"success":true,"invoices":[{"id":1,"lines":[{"serviceId":5},{"serviceId":6}]}]}""", "application/json"));
         await app.StartAsync();
         TestFolders.UseUserFolder(TestFolders.NewUserFolder());
         Environment.SetEnvironmentVariable("SOLLERIA_API_BASE_URL", app.Urls.First() + "/api/vpn/v1");
@@ -324,7 +327,10 @@ public sealed class HubJobTests : IAsyncLifetime
         var api = new SolleRiaApiClient(AppConfig.Load(), session);
 
         var state = await api.SessionStateAsync(7);
-
         Assert.Equal((3, 2, true), (state.MaxConnections, state.ActiveConnections, state.ConnectionLimitReached));
+
+        session.SelectService(5, null);
+        Assert.Equal([5L, 6L], (await api.VpnAccountsAsync()).Select(x => x.Id));
+        Assert.Equal(5, session.SelectedServiceId);
     }
 }
