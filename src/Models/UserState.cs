@@ -37,10 +37,10 @@ public sealed class SessionStateResponse : ApiResponseBase
     public string AccessMessage { get; set; } = "";
     public string ServiceStatus { get; set; } = "";
     public string EntitlementEndsAtUtc { get; set; } = "";
+    // Both counts are read by SessionStateAsync, which accepts a number, a string or null.
     /// <summary>
     /// -1 marks that no live count was received; zero is a real count of no connections.
     /// </summary>
-    // Both counts are read by SessionStateAsync, which accepts a number, a string or null.
     [JsonIgnore]
     public int ActiveConnections { get; set; } = -1;
     [JsonIgnore]
