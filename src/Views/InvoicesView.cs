@@ -10,11 +10,11 @@ public partial class InvoicesView : UserControl
 {
     private readonly AppState _state;
     private readonly ShellView _shell;
-    public InvoicesView(AppState s, ShellView sh)
+    public InvoicesView(AppState state, ShellView shell)
     {
         InitializeComponent();
-        _state = s;
-        _shell = sh;
+        _state = state;
+        _shell = shell;
         Loaded += async (_, _) => await Load();
     }
 

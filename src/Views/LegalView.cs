@@ -11,13 +11,13 @@ namespace SolleRia.Windows.Views;
 
 public partial class LegalView : UserControl
 {
-    private readonly AppState _s;
-    private readonly ShellView _sh;
-    public LegalView(AppState s, ShellView sh)
+    private readonly AppState _state;
+    private readonly ShellView _shell;
+    public LegalView(AppState state, ShellView shell)
     {
         InitializeComponent();
-        _s = s;
-        _sh = sh;
+        _state = state;
+        _shell = shell;
         Loaded += async (_, _) => await Load();
     }
     /// <summary>
@@ -28,7 +28,7 @@ public partial class LegalView : UserControl
         Docs.Children.Clear();
         try
         {
-            var r = await _s.Api.LegalDocumentsAsync();
+            var r = await _state.Api.LegalDocumentsAsync();
             foreach (var d in r.Documents) Add(d);
             if (r.Documents.Count == 0) Docs.Children.Add(new TextBlock { Text = LocalizationService.Current.Text("legal.none", "No legal documents were returned by the service."), Foreground = (System.Windows.Media.Brush)Application.Current.Resources["AppMutedBrush"] });
         }
@@ -63,5 +63,5 @@ public partial class LegalView : UserControl
         s = Regex.Replace(s, "<[^>]+>", "");
         return LocalizationService.PublicText(WebUtility.HtmlDecode(s)).Trim();
     }
-    private void Back_Click(object s, RoutedEventArgs e) => _sh.NavigateProfile();
+    private void Back_Click(object s, RoutedEventArgs e) => _shell.NavigateProfile();
 }

@@ -8,13 +8,13 @@ namespace SolleRia.Windows.Views;
 
 public partial class LiveChatView : UserControl
 {
-    private readonly AppState _s;
-    private readonly ShellView _sh;
-    public LiveChatView(AppState s, ShellView sh)
+    private readonly AppState _state;
+    private readonly ShellView _shell;
+    public LiveChatView(AppState state, ShellView shell)
     {
         InitializeComponent();
-        _s = s;
-        _sh = sh;
+        _state = state;
+        _shell = shell;
         Loaded += async (_, _) => await Load();
     }
 
@@ -27,7 +27,7 @@ public partial class LiveChatView : UserControl
         Messages.Children.Clear();
         try
         {
-            var r = await _s.Api.LiveChatAsync();
+            var r = await _state.Api.LiveChatAsync();
             foreach (var m in r.Messages) Bubble(m.Body, IsMine(m.SenderType), m.CreatedAtUtc);
             // Scrolling is queued on the dispatcher so it runs after the new bubbles are laid out;
             // scrolling straight away would stop short of the latest message.
@@ -63,11 +63,11 @@ public partial class LiveChatView : UserControl
         var text = MessageBox.Text.Trim(); if (text.Length == 0) return;
         // The box is cleared only after a successful send, so text is kept if sending fails; the
         // reload then shows the sent message.
-        try { await _s.Api.SendLiveChatAsync(text); MessageBox.Clear(); await Load(); }
+        try { await _state.Api.SendLiveChatAsync(text); MessageBox.Clear(); await Load(); }
         catch (Exception ex) { System.Windows.MessageBox.Show(LocalizationService.PublicText(ex.Message), "SolleRia", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
 
 
     private async void Refresh_Click(object o, RoutedEventArgs e) => await Load();
-    private void Back_Click(object s, RoutedEventArgs e) => _sh.NavigateProfile();
+    private void Back_Click(object s, RoutedEventArgs e) => _shell.NavigateProfile();
 }

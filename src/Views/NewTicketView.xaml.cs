@@ -9,19 +9,19 @@ public partial class NewTicketView : System.Windows.Controls.UserControl
     /// <summary>
     /// Ticket form; departments load on Loaded and a successful send returns to the tickets list.
     /// </summary>
-    private readonly AppState _s;
-    private readonly ShellView _sh;
+    private readonly AppState _state;
+    private readonly ShellView _shell;
 
-    public NewTicketView(AppState s, ShellView sh)
+    public NewTicketView(AppState state, ShellView shell)
     {
         InitializeComponent();
-        _s = s;
-        _sh = sh;
+        _state = state;
+        _shell = shell;
         Loaded += async (_, _) =>
         {
             try
             {
-                var departments = await _s.Api.TicketDepartmentsAsync();
+                var departments = await _state.Api.TicketDepartmentsAsync();
                 DepartmentBox.ItemsSource = departments.Departments;
                 // Preselects the first department when any exist; with none, the selection stays
                 // empty and Send is refused below.
@@ -54,7 +54,7 @@ public partial class NewTicketView : System.Windows.Controls.UserControl
         {
             // Subject and message are sent trimmed; the check above already refused
             // whitespace-only input.
-            var response = await _s.Api.CreateTicketAsync(
+            var response = await _state.Api.CreateTicketAsync(
                 department.Id,
                 SubjectBox.Text.Trim(),
                 priority,
@@ -62,7 +62,7 @@ public partial class NewTicketView : System.Windows.Controls.UserControl
             // A reply with Success false goes through the same error box as a thrown exception.
             if (!response.Success)
                 throw new Exception(response.Message);
-            _sh.NavigateSecondary(new TicketsView(_s, _sh));
+            _shell.NavigateSecondary(new TicketsView(_state, _shell));
         }
         catch (Exception ex)
         {
@@ -75,5 +75,5 @@ public partial class NewTicketView : System.Windows.Controls.UserControl
         }
     }
 
-    private void Back_Click(object s, RoutedEventArgs e) => _sh.NavigateSecondary(new TicketsView(_s, _sh));
+    private void Back_Click(object s, RoutedEventArgs e) => _shell.NavigateSecondary(new TicketsView(_state, _shell));
 }

@@ -6,15 +6,15 @@ using System.Windows.Media;
 namespace SolleRia.Windows.Views;
 public partial class TicketDetailView:UserControl
 {
-    private readonly AppState _s;private readonly ShellView _sh;private readonly long _id;
-    public TicketDetailView(AppState s,ShellView sh,long id){InitializeComponent();_s=s;_sh=sh;_id=id;Loaded+=async(_,_)=>await Load();}
+    private readonly AppState _state;private readonly ShellView _shell;private readonly long _id;
+    public TicketDetailView(AppState state,ShellView shell,long id){InitializeComponent();_state=state;_shell=shell;_id=id;Loaded+=async(_,_)=>await Load();}
     private async System.Threading.Tasks.Task Load()
     {
         Messages.Children.Clear();
         try{
             // When the response has no ticket, an empty ticket with this id is used, so the title
             // falls back to "Ticket #id".
-            var response=await _s.Api.TicketAsync(_id);var t=response.Ticket??new(){Id=_id};
+            var response=await _state.Api.TicketAsync(_id);var t=response.Ticket??new(){Id=_id};
             TitleText.Text=string.IsNullOrWhiteSpace(t.Subject)?$"Ticket #{_id}":t.Subject;MetaText.Text=$"{t.TicketNumber} · {t.Status} · {t.Priority}";
             // Messages render in the order the server returns them.
             foreach(var m in t.Messages)Bubble(m.MessageBody,IsMine(m.SenderType),m.CreatedAtUtc);
@@ -43,6 +43,6 @@ public partial class TicketDetailView:UserControl
     /// The thread is reloaded only after the reply succeeds. On failure the reply box keeps its
     /// text so it can be sent again.
     /// </summary>
-    private async void Send_Click(object o,RoutedEventArgs e){var body=ReplyBox.Text.Trim();if(body.Length==0)return;try{await _s.Api.ReplyTicketAsync(_id,body);ReplyBox.Clear();await Load();}catch(Exception ex){MessageBox.Show(LocalizationService.PublicText(ex.Message),"SolleRia",MessageBoxButton.OK,MessageBoxImage.Error);}}
-    private void Back_Click(object s,RoutedEventArgs e)=>_sh.NavigateSecondary(new TicketsView(_s,_sh));
+    private async void Send_Click(object o,RoutedEventArgs e){var body=ReplyBox.Text.Trim();if(body.Length==0)return;try{await _state.Api.ReplyTicketAsync(_id,body);ReplyBox.Clear();await Load();}catch(Exception ex){MessageBox.Show(LocalizationService.PublicText(ex.Message),"SolleRia",MessageBoxButton.OK,MessageBoxImage.Error);}}
+    private void Back_Click(object s,RoutedEventArgs e)=>_shell.NavigateSecondary(new TicketsView(_state,_shell));
 }

@@ -12,7 +12,7 @@ public partial class TicketsView:UserControl
     /// Keeps the last list fetched, so searching filters in memory without calling the API again.
     /// </summary>
     private readonly AppState _state;private readonly ShellView _shell;private List<Ticket> _items=new();
-    public TicketsView(AppState s,ShellView sh){InitializeComponent();_state=s;_shell=sh;Loaded+=async(_,_)=>await Load();}
+    public TicketsView(AppState state,ShellView shell){InitializeComponent();_state=state;_shell=shell;Loaded+=async(_,_)=>await Load();}
     private async System.Threading.Tasks.Task Load()
     {
         TicketList.Children.Clear();
