@@ -437,7 +437,7 @@ public sealed class SolleRiaApiClient
         => RequestAsync<DeviceRegistrationResponse>("devices/register", HttpMethod.Post, new
         {
             deviceId = _session.DeviceId,
-            platform = "windows",
+            platform = AppConfig.PlatformCode,
             brand = "Polling",
             model = "",
             osVersion = "",

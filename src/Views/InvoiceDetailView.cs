@@ -66,9 +66,9 @@ public partial class InvoiceDetailView : UserControl
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         grid.Children.Add(new TextBlock { Text = label, Foreground = (Brush)Application.Current.Resources["AppMutedBrush"], FontWeight = bold ? FontWeights.Bold : FontWeights.Normal });
-        var value_text = new TextBlock { Text = value ?? "—", TextAlignment = TextAlignment.Right, FontWeight = bold ? FontWeights.Bold : FontWeights.SemiBold };
-        Grid.SetColumn(value_text, 1);
-        grid.Children.Add(value_text);
+        var valueText = new TextBlock { Text = value ?? "—", TextAlignment = TextAlignment.Right, FontWeight = bold ? FontWeights.Bold : FontWeights.SemiBold };
+        Grid.SetColumn(valueText, 1);
+        grid.Children.Add(valueText);
         DetailPanel.Children.Add(grid);
     }
 

@@ -17,7 +17,7 @@ public partial class LoginView : System.Windows.Controls.UserControl
         _state = state;
         EmailBox.Text = state.Session.RememberedEmail;
         RememberCheck.IsChecked = state.Session.RememberEmail;
-        if (!string.IsNullOrWhiteSpace(state.Banner)) ShowError(state.Banner!);
+        if (!string.IsNullOrWhiteSpace(state.Banner)) ShowError(state.Banner);
     }
 
     private async void Login_Click(object sender, RoutedEventArgs e)

@@ -36,7 +36,7 @@ public partial class ShellView : UserControl
     }
 
     /// <summary>
-    /// Must use the same 900 threshold as Adapt, or callers would disagree with the shown layout.
+    /// Adapt lays the shell out by this too, so callers agree with the shown layout.
     /// </summary>
     public bool IsWide => ActualWidth >= 900;
 
@@ -47,7 +47,7 @@ public partial class ShellView : UserControl
     /// </summary>
     private void Adapt()
     {
-        var wide = ActualWidth >= 900;
+        var wide = IsWide;
         RailColumn.Width = wide ? new GridLength(220) : new GridLength(0);
         SideRail.Visibility = wide ? Visibility.Visible : Visibility.Collapsed;
         BottomNav.Visibility = wide ? Visibility.Collapsed : Visibility.Visible;
